@@ -206,6 +206,12 @@ namespace AllCalc
                     return;
                 }
                 
+                if (bool.TryParse(_settings!.GetValue("Application", "AutoUpdate", "True"), out bool autoUpdate) && !autoUpdate)
+                {
+                    Console.WriteLine("[App] Auto update disabled, skipping update check");
+                    return;
+                }
+                
                 Console.WriteLine("[App] Checking for updates...");
                 
                 // Check 24-hour policy
