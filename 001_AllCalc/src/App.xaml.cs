@@ -350,6 +350,9 @@ namespace AllCalc
                 
                 // Save last check time
                 SaveLastCheckTime();
+                // The timer's 24 hours restart from the saved time, so its next tick is not skipped
+                _updateTimer?.Stop();
+                _updateTimer?.Start();
             }
             catch (Exception ex)
             {
@@ -422,13 +425,13 @@ namespace AllCalc
                                             }
                                             
                                             mainWindow.ShowInTaskbar = true;
-                                            // Setting Topmost and then clearing it pushes the
-                                            // window above others without leaving it pinned on
-                                            // top.
+                                            // Setting Topmost and then restoring it pushes the
+                                            // window above others, keeping any pin the user set.
+                                            bool pinned = mainWindow.Topmost;
                                             mainWindow.Topmost = true;
                                             mainWindow.Activate();
                                             mainWindow.Focus();
-                                            mainWindow.Topmost = false;
+                                            mainWindow.Topmost = pinned;
                                             
                                             Console.WriteLine("[App] Main window activated");
                                         }

@@ -677,11 +677,11 @@ namespace AllCalc
 
         private void AdjustWindowSize(MenuItem menuItem)
         {
-            // 최소/최대 크기 설정
-            if (menuItem.minWidth > 0) this.MinWidth = menuItem.minWidth;
-            if (menuItem.maxWidth > 0) this.MaxWidth = menuItem.maxWidth;
-            if (menuItem.minHeight > 0) this.MinHeight = menuItem.minHeight;
-            if (menuItem.maxHeight > 0) this.MaxHeight = menuItem.maxHeight;
+            // 최소/최대 크기 설정 (0이면 이전 계산기의 제한을 해제)
+            this.MinWidth = menuItem.minWidth > 0 ? menuItem.minWidth : 0;
+            this.MaxWidth = menuItem.maxWidth > 0 ? menuItem.maxWidth : double.PositiveInfinity;
+            this.MinHeight = menuItem.minHeight > 0 ? menuItem.minHeight : 0;
+            this.MaxHeight = menuItem.maxHeight > 0 ? menuItem.maxHeight : double.PositiveInfinity;
             
             double targetWidth = this.Width;
             double targetHeight = this.Height;
@@ -792,7 +792,7 @@ namespace AllCalc
                     {
                         try
                         {
-                            string jsonMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{opacity}}}";
+                            string jsonMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{opacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}";
                             _calculatorInstance.webView.CoreWebView2.PostWebMessageAsString(jsonMessage);
                             Console.WriteLine($"[MainWindow] Sent opacity to WebView: {opacity}");
                         }
@@ -861,10 +861,9 @@ namespace AllCalc
                     {
                         try
                         {
-                            // The double is formatted with the current culture. Under a
-                            // comma-decimal culture, 0.5 becomes "0,5", which makes the JSON
-                            // invalid.
-                            string jsonMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{opacity}}}";
+                            // The invariant culture keeps the JSON number as 0.5 under a
+                            // comma-decimal culture too.
+                            string jsonMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{opacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}";
                             _calculatorInstance.webView.CoreWebView2.PostWebMessageAsString(jsonMessage);
                             Console.WriteLine($"[MainWindow] Sent initial opacity to WebView: {opacity}");
                         }
@@ -963,12 +962,11 @@ namespace AllCalc
                                 this.WindowState = WindowState.Normal;
                             }
                             this.Activate();
-                            // Setting Topmost on and straight off again brings a window that was
-                            // behind others to the front without leaving it pinned. It also clears
-                            // any pin the user set with PinButton, while the pin icon still shows
-                            // the pinned state.
+                            // Setting Topmost on and back again brings a window that was behind
+                            // others to the front, keeping any pin the user set with PinButton.
+                            bool pinned = this.Topmost;
                             this.Topmost = true;
-                            this.Topmost = false;
+                            this.Topmost = pinned;
                             this.Focus();
                         });
                     }))

@@ -216,7 +216,7 @@ namespace AllCalc
             }
         }
 
-        private void SaveSettings()
+        private bool SaveSettings()
         {
             try
             {
@@ -235,10 +235,13 @@ namespace AllCalc
 
                 _settings.Save();
                 Console.WriteLine("[SettingsWindow] Settings saved");
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"[SettingsWindow] Error saving settings: {ex.Message}");
+                MessageBox.Show("설정을 저장할 수 없습니다: " + ex.Message, "오류", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
         
@@ -383,12 +386,13 @@ namespace AllCalc
         }
 
         /// <summary>
-        /// Settings are saved first, then the owner is notified. HotkeyChanged is raised even if
-        /// the owner is not a MainWindow, but the tray update needs a MainWindow owner.
+        /// Settings are saved first, then the owner is notified; if saving fails the window stays
+        /// open. HotkeyChanged is raised even if the owner is not a MainWindow, but the tray update
+        /// needs a MainWindow owner.
         /// </summary>
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveSettings();
+            if (!SaveSettings()) return;
 
             // 메인 창에 단축키 변경 요청
             var mainWindow = this.Owner as MainWindow;

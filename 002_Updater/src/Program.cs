@@ -136,6 +136,7 @@ namespace Updater
 
                 // 파일 업데이트
                 Log("[Updater] 파일 업데이트 시작...");
+                int failedCount = 0;
                 
                 foreach (var item in updateItems)
                 {
@@ -184,6 +185,7 @@ namespace Updater
                     catch (Exception ex)
                     {
                         Log($"[Updater] 파일 복사 실패 ({item.n}): {ex.Message}");
+                        failedCount++;
                     }
                 }
                 
@@ -193,15 +195,23 @@ namespace Updater
                     Log($"[Updater] Version {newVersion} will be handled by AllCalc.exe");
                 }
 
-                // 임시 폴더 정리
-                try
+                // 임시 폴더 정리 - 복사 실패가 있으면 다시 적용할 수 있도록 남기고 실패 코드로 종료
+                if (failedCount > 0)
                 {
-                    Directory.Delete(tempPath, true);
-                    Log("[Updater] 임시 파일 정리 완료");
+                    Log($"[Updater] {failedCount}개 파일 복사 실패 - 임시 폴더 유지: {tempPath}");
+                    Environment.ExitCode = 1;
                 }
-                catch (Exception ex)
+                else
                 {
-                    Log($"[Updater] 임시 파일 정리 실패: {ex.Message}");
+                    try
+                    {
+                        Directory.Delete(tempPath, true);
+                        Log("[Updater] 임시 파일 정리 완료");
+                    }
+                    catch (Exception ex)
+                    {
+                        Log($"[Updater] 임시 파일 정리 실패: {ex.Message}");
+                    }
                 }
 
                 // 프로그램 재시작 - 전체 업데이트인 경우에만
@@ -272,12 +282,13 @@ namespace Updater
                     Log($"[Updater] Non-EXE update - 프로그램 재시작 없음");
                 }
 
-                Log("[Updater] 업데이트 완료!");
+                Log(failedCount > 0 ? "[Updater] 업데이트 실패!" : "[Updater] 업데이트 완료!");
             }
             catch (Exception ex)
             {
                 Log($"[Updater] 오류 발생: {ex.Message}");
                 Log($"[Updater] 스택 추적: {ex.StackTrace}");
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -65,6 +65,21 @@ namespace AllCalc.Tests
         }
 
         [Fact]
+        public async Task MissingListOfOneVersionStopsUpdate()
+        {
+            string list = _server.Files["/deploy/1.1.0/update.json"];
+            _server.Files.Remove("/deploy/1.1.0/update.json");
+            try
+            {
+                Assert.Empty(await new UpdateService().GetUpdateListAsync());
+            }
+            finally
+            {
+                _server.Files["/deploy/1.1.0/update.json"] = list;
+            }
+        }
+
+        [Fact]
         public async Task NameLeavingTempFolderFailsDownload()
         {
             var items = new List<UpdateItem> { new UpdateItem { n = "../x", p = $"{_server.BaseUrl}/files/b.txt" } };

@@ -32,7 +32,7 @@ namespace AllCalc.Tests
         /// <summary>
         /// Runs the built Updater.exe as AllCalc starts it, under Mono with MONO_IOMAP=all.
         /// </summary>
-        private static void RunUpdater(params string[] args)
+        private static int RunUpdater(params string[] args)
         {
             var startInfo = new ProcessStartInfo("mono")
             {
@@ -45,18 +45,32 @@ namespace AllCalc.Tests
             {
                 process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(30000));
+                return process.ExitCode;
             }
         }
 
         [Fact]
         public void CopiesListedFilesIntoTargetOnly()
         {
-            RunUpdater(_temp, _target, "999999");
+            Assert.Equal(0, RunUpdater(_temp, _target, "999999"));
 
             Assert.Equal("page", File.ReadAllText(Path.Combine(_target, "templates", "a.html")));
             Assert.Equal("plain", File.ReadAllText(Path.Combine(_target, "plain.txt")));
             Assert.False(File.Exists(Path.Combine(_target, "..", "escape.txt")));
             Assert.False(Directory.Exists(_temp));
+        }
+
+        [Fact]
+        public void FailedCopyKeepsTempFolderAndExitCode()
+        {
+            // A folder in the file's place makes the copy fail, as a locked file would; Mono copies
+            // into one level of folder, so two are made.
+            Directory.CreateDirectory(Path.Combine(_target, "plain.txt", "plain.txt"));
+
+            Assert.Equal(1, RunUpdater(_temp, _target, "999999"));
+
+            Assert.Equal("page", File.ReadAllText(Path.Combine(_target, "templates", "a.html")));
+            Assert.True(File.Exists(Path.Combine(_temp, "plain.txt")));
         }
 
         [Fact]

@@ -342,7 +342,8 @@ namespace AllCalc.Services
                         catch (WebException ex)
                         {
                             Console.WriteLine($"[UpdateService] Warning: Could not get update.json for version {version}: {ex.Message}");
-                            // Continue with other versions
+                            // Without this version's files the update would be incomplete, so it stops here
+                            throw;
                         }
                     }
 

@@ -359,15 +359,10 @@ namespace AllCalc.Views
                         int textStartIndex = message.IndexOf("\"text\":\"");
                         if (textStartIndex != -1)
                         {
-                            // Skip the 8 characters of "text":" to reach the value. As with
-                            // console messages, the text stops at the first double quote after
-                            // that point, so copied text never contains a quote.
-                            textStartIndex += 8; // "text":"의 길이
-                            int textEndIndex = message.IndexOf("\"", textStartIndex);
-                            if (textEndIndex != -1 && textEndIndex > textStartIndex)
-                            {
-                                textToCopy = message.Substring(textStartIndex, textEndIndex - textStartIndex);
-                            }
+                            // The serializer reads the text value with its JSON escapes undone,
+                            // so quotes, backslashes, newlines and tabs are copied as they are.
+                            var copyData = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(message);
+                            textToCopy = copyData["text"] as string ?? "";
                         }
                         
                         if (!string.IsNullOrEmpty(textToCopy))
@@ -586,9 +581,9 @@ namespace AllCalc.Views
                     {
                         double initialOpacity = mainWindow.Opacity;
                         // The message is sent as a string holding JSON, so the page has to parse
-                        // it itself. The opacity uses the current culture's number format, for
-                        // example 0.85, or 0,85 under a comma-decimal culture.
-                        string opacityMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{initialOpacity}}}";
+                        // it itself. The opacity uses the invariant number format, for example
+                        // 0.85, under any culture.
+                        string opacityMessage = $"{{\"type\":\"setOpacity\",\"opacity\":{initialOpacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}";
                         webView.CoreWebView2.PostWebMessageAsString(opacityMessage);
                         Console.WriteLine($"[TemplateCalculator] Sent initial opacity to WebView after navigation: {initialOpacity}");
                     }
@@ -765,15 +760,15 @@ namespace AllCalc.Views
                     // always appended.
                     if (!string.IsNullOrEmpty(queryString))
                     {
-                        templateUrl += queryString + $"&theme={currentTheme}&opacity={currentOpacity}";
+                        templateUrl += queryString + $"&theme={currentTheme}&opacity={currentOpacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                     }
                     else if (!string.IsNullOrEmpty(calculatorType))
                     {
-                        templateUrl += $"?type={calculatorType}&theme={currentTheme}&opacity={currentOpacity}";
+                        templateUrl += $"?type={calculatorType}&theme={currentTheme}&opacity={currentOpacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                     }
                     else
                     {
-                        templateUrl += $"?theme={currentTheme}&opacity={currentOpacity}";
+                        templateUrl += $"?theme={currentTheme}&opacity={currentOpacity.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                     }
                     
                     webView.Source = new Uri(templateUrl);
@@ -832,12 +827,11 @@ namespace AllCalc.Views
                         }}
                     }})()";
                 
+                // Handled is set before the await, while the tunneling event is still routing,
+                // so WPF does not process the key a second time.
+                e.Handled = true;
                 await webView.CoreWebView2.ExecuteScriptAsync(script);
                 Console.WriteLine($"[TemplateCalculator] Script executed successfully");
-                // Handled is set only after the await, by which time the tunneling event has
-                // already moved on. Whether WPF sees this flag in time is not guaranteed by this
-                // code.
-                e.Handled = true;
             }
             catch (Exception ex)
             {
@@ -910,9 +904,9 @@ namespace AllCalc.Views
                             }}
                         }})()";
                     
+                    e.Handled = true;
                     await webView.CoreWebView2.ExecuteScriptAsync(script);
                     Console.WriteLine($"[TemplateCalculator] Special key script executed successfully");
-                    e.Handled = true;
                 }
                 catch (Exception ex)
                 {
