@@ -497,16 +497,14 @@ namespace AllCalc
                 string icon = string.IsNullOrEmpty(menu.icon) ? "M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z" : menu.icon;
                 var item = CreateModalItem(icon, menu.name);
                 
-                // 클로저 문제 해결을 위해 menu 변수를 로컬 변수로 복사
-                var menuToLoad = menu;
                 item.MouseDown += (s, e) =>
                 {
-                    _currentType = menuToLoad.name;
-                    UpdateTypeDisplay(menuToLoad.name);
+                    _currentType = menu.name;
+                    UpdateTypeDisplay(menu.name);
                     HideModal();
                     
                     // 타입 선택 시 즉시 계산기 로드
-                    LoadCalculatorByFile(menuToLoad);
+                    LoadCalculatorByFile(menu);
                 };
                 ModalContent.Children.Add(item);
             }

@@ -584,12 +584,10 @@ namespace AllCalc
                 }
                 
                 // 키를 떼면 확정되도록 현재 조합 보관
-                Key actualKey = capturedKey;
-                
-                _currentKey = actualKey;
+                _currentKey = capturedKey;
                 _currentModifiers = currentModifiers;
                 
-                string keyStr = HotkeyService.GetHotkeyString(actualKey, currentModifiers);
+                string keyStr = HotkeyService.GetHotkeyString(capturedKey, currentModifiers);
                 HotkeyTextBox.Text = keyStr;
                 HotkeyTextBox.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(150, 255, 150)); // 연한 녹색
                 
@@ -600,7 +598,7 @@ namespace AllCalc
                     HotkeyStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(150, 255, 150)); // 연한 녹색
                 }
                 
-                Console.WriteLine($"[SettingsWindow] New hotkey captured: {keyStr} (Key: {actualKey}, Modifiers: {currentModifiers})");
+                Console.WriteLine($"[SettingsWindow] New hotkey captured: {keyStr} (Key: {capturedKey}, Modifiers: {currentModifiers})");
             }
         }
         

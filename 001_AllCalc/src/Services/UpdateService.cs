@@ -549,14 +549,13 @@ namespace AllCalc.Services
                     var json = _serializer.Serialize(updateItems);
                     File.WriteAllText(updateListFile, json);
 
-                    var tempDir = _tempPath;
                     var targetDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                     var processId = Process.GetCurrentProcess().Id.ToString();
 
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = updaterDest,  // Use the Updater in main directory, not temp
-                        Arguments = $"\"{tempDir}\" \"{targetDir}\" {processId} \"{newVersion}\"",
+                        Arguments = $"\"{_tempPath}\" \"{targetDir}\" {processId} \"{newVersion}\"",
                         UseShellExecute = false,
                         CreateNoWindow = !hasExeUpdates, // Show window for EXE updates (needed for restart)
                         WindowStyle = hasExeUpdates ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
@@ -565,7 +564,7 @@ namespace AllCalc.Services
 
                     Console.WriteLine($"[UpdateService] Starting Updater.exe from: {updaterDest}");
                     Console.WriteLine($"[UpdateService] Arguments: {startInfo.Arguments}");
-                    Console.WriteLine($"[UpdateService] Arg 1 (temp): {tempDir}");
+                    Console.WriteLine($"[UpdateService] Arg 1 (temp): {_tempPath}");
                     Console.WriteLine($"[UpdateService] Arg 2 (target): {targetDir}");
                     Console.WriteLine($"[UpdateService] Arg 3 (pid): {processId}");
                     Console.WriteLine($"[UpdateService] Arg 4 (version): {newVersion}");

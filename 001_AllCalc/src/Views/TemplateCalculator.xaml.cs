@@ -877,11 +877,10 @@ namespace AllCalc.Views
                 try
                 {
                     string keyName = e.Key.ToString();
-                    bool ctrlKey = isControlKey;
                     bool shiftKey = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
                     bool altKey = (Keyboard.Modifiers & ModifierKeys.Alt) != 0;
                     
-                    Console.WriteLine($"[TemplateCalculator] Sending to JavaScript - Key: {keyName}, Ctrl: {ctrlKey}, Shift: {shiftKey}, Alt: {altKey}");
+                    Console.WriteLine($"[TemplateCalculator] Sending to JavaScript - Key: {keyName}, Ctrl: {isControlKey}, Shift: {shiftKey}, Alt: {altKey}");
                     
                     // keyName is a WPF Key enum name such as Return or Back, not a DOM key value.
                     // The page's handler has to map these names itself.
@@ -890,7 +889,7 @@ namespace AllCalc.Views
                             var message = {{
                                 type: 'keydown',
                                 key: '{keyName}',
-                                ctrl: {ctrlKey.ToString().ToLower()},
+                                ctrl: {isControlKey.ToString().ToLower()},
                                 shift: {shiftKey.ToString().ToLower()},
                                 alt: {altKey.ToString().ToLower()}
                             }};
