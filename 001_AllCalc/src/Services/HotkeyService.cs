@@ -104,7 +104,7 @@ namespace AllCalc.Services
             if ((modifiers & ModifierKeys.Windows) != 0) parts.Add("Win");
 
             if (key >= Key.D0 && key <= Key.D9)
-                parts.Add(((int)(key - Key.D0)).ToString());
+                parts.Add((key - Key.D0).ToString());
             else
                 parts.Add(key.ToString());
 
