@@ -118,7 +118,7 @@ namespace AllCalc
             // own because it returns before this point.
             _analytics = AnalyticsService.Instance;
             
-            // Migrate App.config settings to encrypted versions.ini
+            // Migrate App.config settings to encrypted settings.dat
             MigrateAppConfigSettings();
             
             // Send analytics events
@@ -505,7 +505,7 @@ namespace AllCalc
         }
         
         /// <summary>
-        /// Migrate App.config settings to encrypted versions.ini file
+        /// Migrate App.config settings to encrypted settings.dat file
         /// </summary>
         private void MigrateAppConfigSettings()
         {
@@ -534,7 +534,7 @@ namespace AllCalc
                     Version assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version!;
                     // Only Major.Minor.Build are kept so the result matches the three-part strings
                     // that CompareVersions reads.
-                    string currentVersion = $"{assemblyVersion!.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
+                    string currentVersion = $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
                     
                     string storedVersion = _settings.GetValue("Update", "LastUpdateVersion", "");
                     
@@ -587,7 +587,7 @@ namespace AllCalc
                     
                     // Initialize LastUpdateVersion from Assembly version for new installations
                     Version assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version!;
-                    string currentVersion = $"{assemblyVersion!.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
+                    string currentVersion = $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
                     _settings.SetValue("Update", "LastUpdateVersion", currentVersion);
                     Console.WriteLine($"[App] Initialized LastUpdateVersion from Assembly: {currentVersion}");
                     
